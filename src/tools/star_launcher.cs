@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace StarLauncher {
     class Program {
@@ -48,9 +49,10 @@ namespace StarLauncher {
             for (int i = 0; i < args.Length; i++) {
                 allArgsBuilder.Append(" ");
                 string arg = args[i];
-                // Simple quote handling for arguments with spaces
-                if (arg.Contains(" ") || arg.Contains("\"") || arg.Length == 0) {
-                    allArgsBuilder.Append("\"").Append(arg.Replace("\"", "\\\"")).Append("\"");
+                // Quote handling for arguments with spaces or tabs; backslashes before a quote or the closing quote are doubled
+                if (arg.Contains(" ") || arg.Contains("\t") || arg.Contains("\"") || arg.Length == 0) {
+                    string escaped = Regex.Replace(arg, @"(\\*)""", @"$1$1\""");
+                    allArgsBuilder.Append("\"").Append(Regex.Replace(escaped, @"(\\+)$", "$1$1")).Append("\"");
                 } else {
                     allArgsBuilder.Append(arg);
                 }

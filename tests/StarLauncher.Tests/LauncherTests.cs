@@ -60,7 +60,8 @@ namespace StarLauncher.Tests {
         public void RunsStarScriptWithArgumentsEnvironmentAndExitCode() {
             UseStubStarScript();
 
-            (int exitCode, string output) = RunStar(SystemPython, "", "run", "two words", "say \"hi\"", "");
+            (int exitCode, string output) = RunStar(SystemPython, "", "run", "two words", "say \"hi\"", "",
+                "my dir\\", "a\tb", "x\\\"y z");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("python: " + SystemPython + "\n", output);
@@ -69,7 +70,8 @@ namespace StarLauncher.Tests {
             Assert.Contains("PYTHONIOENCODING=utf-8\n", output);
             Assert.Contains("STAR_LAUNCHER_BITNESS=" + (IntPtr.Size * 8) + "\n", output);
             Assert.Contains("STAR_LAUNCHER_TYPE=PE_NATIVE\n", output);
-            Assert.Contains("arg: [run]\narg: [two words]\narg: [say \"hi\"]\narg: []\n", output);
+            Assert.Contains("arg: [run]\narg: [two words]\narg: [say \"hi\"]\narg: []\n"
+                + "arg: [my dir\\]\narg: [a\tb]\narg: [x\\\"y z]\n", output);
 
             // star.py's own exit code is handed back
             File.WriteAllText(Path.Combine(appDir, "star.py"), "raise SystemExit(3)\n");
