@@ -37,7 +37,6 @@ namespace StarLauncher {
 
             // 3. Prepare arguments
             string embeddedExtraArgs = "";
-            embeddedExtraArgs = embeddedExtraArgs.Trim();
 
             StringBuilder allArgsBuilder = new StringBuilder();
             allArgsBuilder.Append("\"").Append(starPyPath).Append("\"");
